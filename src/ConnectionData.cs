@@ -13,6 +13,7 @@ namespace Cairsoft
             {
                 //First command of the sequence to the detector
                 GartenexUart.ReadModeUART(0);
+                InfosCapteur.RefDevice[Program.SensorIndex] = GartenexUart.sRefM;
 
 
                 //Second command of the sequence to the detector
@@ -34,8 +35,8 @@ namespace Cairsoft
                 switch (InfosCapteur.RefDevice[Program.SensorIndex].Substring(0, 1))
                 {
                     case "D":
-                        pos = 0;
-                        measure = 0;
+                        GartenexUart.pos = 0;
+                        GartenexUart.measure = 0;
 
                         GartenexUart.SetReference[0] = (byte) GartenexUart.measure;
                         GartenexUart.SetReference[1] = 0;
@@ -62,6 +63,7 @@ namespace Cairsoft
             else
             {
                 GartenexUart.ReadModeMODBUS(0);
+                InfosCapteur.RefDevice[Program.SensorIndex] = GartenexUart.sRefM;
                 GartenexUart.ReadModeMODBUS(4);
                 GartenexUart.ReadModeMODBUS(1);
                 // In MODBUS mode, "D" devices use read 3 and every other type uses read 2.

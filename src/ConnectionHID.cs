@@ -368,7 +368,7 @@ namespace Cairsoft
                 cpt3 = 0;
                 foreach (InfosCapteur.Mesure mesure in InfosCapteur.Mesures)
                 {
-                    head = mesure.dt.ToString("yyyy/MM/dd-hh:mm") +",";
+                    head = mesure.dt.ToString("yyyy/MM/dd-HH:mm") +",";
                     // A missing channel leaves an empty cell, and every row ends with a comma.
                     for (int i = 0; i <= Convert.ToInt32(maxkey); i++)
                     {
@@ -417,9 +417,9 @@ namespace Cairsoft
                             ascii = false;
                     }
                     if (ascii)
-                        InfosCapteur.RefDevice[Program.SensorIndex] = InfosCapteur.Product +" " + rep0.Serial;
+                        InfosCapteur.RefDevice[Program.SensorIndex] = InfosCapteur.Product[Program.SensorIndex] + " " + rep0.Serial;
                     else
-                        InfosCapteur.RefDevice[Program.SensorIndex] = InfosCapteur.Product + " " + rep0.SerialDecode;
+                        InfosCapteur.RefDevice[Program.SensorIndex] = InfosCapteur.Product[Program.SensorIndex] + " " + rep0.SerialDecode;
                 }
                 InfosCapteur.EndianType = rep0.EndianType;
                 InfosCapteur.DtSensor = rep0.Dt;

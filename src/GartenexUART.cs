@@ -1069,6 +1069,7 @@ namespace Cairsoft
         {
             trameRecept[NmbRX++] = dat;
             byte[] y = ModbusUart.CopyRange(trameRecept, 0, NmbRX);
+            ModbusUart.DecodeTrame(y);
         }
         #endregion
         #region Read Mode UART
@@ -1279,9 +1280,9 @@ namespace Cairsoft
                     i = (InfosCapteur.Mesures.Count - 1);
                     foreach (var m in InfosCapteur.Mesures)
                     {
-                        // hh is the 12-hour clock. In a custom format, '/' and ':' are replaced by
-                        // the current culture's separators.
-                        header = m.dt.ToString("yyyy/MM/dd-hh:mm") + ",";
+                        // In a custom format, '/' and ':' are replaced by the current culture's
+                        // separators.
+                        header = m.dt.ToString("yyyy/MM/dd-HH:mm") + ",";
                         for (int j = 0; j <= maxKey; j++)
                         {
                             if (m.values.ContainsKey(j))
@@ -1447,6 +1448,7 @@ namespace Cairsoft
         {
             // Cleared here so a caller can wait for DecodeTrame to set "Done".
             sRef = "";
+            GartenexUart.sendconfig = sendconfig;
             using (PortCom serialPort = new PortCom(InfosCapteur.NomPort[Program.SensorIndex]))
             {
                 // SendTrame closes and reopens the port anyway.
@@ -1472,6 +1474,8 @@ namespace Cairsoft
                         SendTrame(serialPort, ModbusUart.TrameLife);
                         break;
                 }
+                // As in ReadModeUART, the reply is parsed while the port stays open.
+                Thread.Sleep(TimeInterval);
             }
         }
         #endregion
