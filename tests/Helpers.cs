@@ -36,6 +36,14 @@ namespace Cairsoft.Tests
             Sensor = Sensor.Start(Description.Load(Path.Combine(Root(), "stubs", example + ".txt")), Device, SensorLog);
         }
 
+        /// <summary>
+        /// Points the program's files at this folder, for the tests that call its classes.
+        /// </summary>
+        public void Here()
+        {
+            Program.DataPath = Folder + Path.DirectorySeparatorChar;
+        }
+
         public string Log
         {
             get { lock (SensorLog) return SensorLog.ToString(); }
@@ -67,6 +75,7 @@ namespace Cairsoft.Tests
         public void Dispose()
         {
             Sensor?.Dispose();
+            Program.DataPath = AppContext.BaseDirectory;
             Directory.Delete(Folder, true);
         }
     }

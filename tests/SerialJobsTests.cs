@@ -115,7 +115,7 @@ namespace Cairsoft.Tests
             {
                 InfosCapteur.NomPort[Program.SensorIndex] = bench.Device;
                 InfosCapteur.UART_Gartenex[Program.SensorIndex] = true;
-                Program.DataPath = bench.Folder + Path.DirectorySeparatorChar;
+                bench.Here();
                 for (int i = 0; i < 2; i++)
                 {
                     Task read = Task.Run(() => new ConnectionData().Recuperation(new BackgroundWorker()));
