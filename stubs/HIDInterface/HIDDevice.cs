@@ -31,7 +31,7 @@ namespace HIDInterface
             socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
             socket.Connect(new UnixDomainSocketEndPoint(devicePath));
             byte[] ids = new byte[4];
-            if (!ReadAll(ids))
+            if (!ReadAll(socket, ids))
                 throw new InvalidOperationException("No HID device at " + devicePath);
             productInfo.VID = ids[0] | ids[1] << 8;
             productInfo.PID = ids[2] | ids[3] << 8;
@@ -39,7 +39,10 @@ namespace HIDInterface
             new Thread(ReadReports) { IsBackground = true }.Start();
         }
 
-        bool ReadAll(byte[] buffer)
+        /// <summary>
+        /// Fills buffer from the socket; false when the other side has closed it.
+        /// </summary>
+        public static bool ReadAll(Socket socket, byte[] buffer)
         {
             int lu = 0;
             while (lu < buffer.Length)
@@ -57,7 +60,7 @@ namespace HIDInterface
             try
             {
                 byte[] report = new byte[ReportLength];
-                while (ReadAll(report))
+                while (ReadAll(socket, report))
                     dataReceived?.Invoke((byte[])report.Clone());
             }
             catch (Exception)

@@ -7,12 +7,12 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using HIDInterface;
 
 namespace SensorStandIn
 {
     class HidSensor : Sensor
     {
-        const int ReportLength = 63;
         const int ValuesPerReport = 12;
         readonly Socket listener;
         readonly string path;
@@ -54,17 +54,17 @@ namespace SensorStandIn
                 try
                 {
                     client.Send(new byte[] { (byte)Description.Vid, (byte)(Description.Vid >> 8), (byte)Description.Pid, (byte)(Description.Pid >> 8) });
-                    byte[] report = new byte[ReportLength];
-                    while (ReadAll(client, report))
+                    byte[] report = new byte[HIDDevice.ReportLength];
+                    while (HIDDevice.ReadAll(client, report))
                     {
                         List<byte[]> replies;
                         lock (Verrou)
                             replies = Answer(report.Skip(1).ToArray());
                         foreach (byte[] reply in replies)
                         {
-                            byte[] outgoing = new byte[ReportLength];
+                            byte[] outgoing = new byte[HIDDevice.ReportLength];
                             outgoing[0] = reportByte;
-                            Array.Copy(reply, 0, outgoing, 1, Math.Min(reply.Length, ReportLength - 1));
+                            Array.Copy(reply, 0, outgoing, 1, Math.Min(reply.Length, HIDDevice.ReportLength - 1));
                             client.Send(outgoing);
                         }
                     }
@@ -75,35 +75,27 @@ namespace SensorStandIn
             }
         }
 
-        static bool ReadAll(Socket socket, byte[] buffer)
+        /// <summary>
+        /// Puts bytes of this machine's order into the description's, or back.
+        /// </summary>
+        byte[] Ordered(byte[] b)
         {
-            int lu = 0;
-            while (lu < buffer.Length)
-            {
-                int n = socket.Receive(buffer, lu, buffer.Length - lu, SocketFlags.None);
-                if (n == 0)
-                    return false;
-                lu += n;
-            }
-            return true;
+            return Description.BigEndian == BitConverter.IsLittleEndian ? b.Reverse().ToArray() : b;
         }
 
         byte[] UInt16(int value)
         {
-            byte[] b = BitConverter.GetBytes((ushort)value);
-            return Description.BigEndian == BitConverter.IsLittleEndian ? b.Reverse().ToArray() : b;
+            return Ordered(BitConverter.GetBytes((ushort)value));
         }
 
         byte[] UInt32(uint value)
         {
-            byte[] b = BitConverter.GetBytes(value);
-            return Description.BigEndian == BitConverter.IsLittleEndian ? b.Reverse().ToArray() : b;
+            return Ordered(BitConverter.GetBytes(value));
         }
 
         byte[] Float(float value)
         {
-            byte[] b = BitConverter.GetBytes(value);
-            return Description.BigEndian == BitConverter.IsLittleEndian ? b.Reverse().ToArray() : b;
+            return Ordered(BitConverter.GetBytes(value));
         }
 
         byte[] Date(DateTime dt)
@@ -111,17 +103,14 @@ namespace SensorStandIn
             return UInt16(dt.Year).Concat(new byte[] { (byte)dt.Month, (byte)dt.Day, (byte)dt.Hour, (byte)dt.Minute, (byte)dt.Second }).ToArray();
         }
 
-        DateTime ReadDate(byte[] cmd, int pos)
-        {
-            byte[] an = cmd.Skip(pos).Take(2).ToArray();
-            if (Description.BigEndian == BitConverter.IsLittleEndian)
-                an = an.Reverse().ToArray();
-            return new DateTime(BitConverter.ToUInt16(an, 0), cmd[pos + 2], cmd[pos + 3], cmd[pos + 4], cmd[pos + 5], cmd[pos + 6]);
-        }
-
         int ReadUInt16(byte[] cmd, int pos)
         {
-            return Description.BigEndian ? cmd[pos] << 8 | cmd[pos + 1] : cmd[pos] | cmd[pos + 1] << 8;
+            return BitConverter.ToUInt16(Ordered(cmd.Skip(pos).Take(2).ToArray()), 0);
+        }
+
+        DateTime ReadDate(byte[] cmd, int pos)
+        {
+            return new DateTime(ReadUInt16(cmd, pos), cmd[pos + 2], cmd[pos + 3], cmd[pos + 4], cmd[pos + 5], cmd[pos + 6]);
         }
 
         static byte[] Build(params IEnumerable<byte>[] parts)
