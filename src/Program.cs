@@ -30,7 +30,6 @@ namespace Cairsoft
 
         public static int Main(string[] args)
         {
-            DataPath = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;
             BaseConnectionProtocol connection;
             Func<BaseConnectionProtocol, bool> job;
             try
@@ -86,7 +85,7 @@ namespace Cairsoft
                     {
                         if (c.EcritNom(name))
                             return Done();
-                        Console.WriteLine("The name was refused: it takes 2 to 15 characters.");
+                        Console.WriteLine("The name was refused (a serial sensor takes 2 to 15 characters).");
                         return false;
                     };
                 case "clock":
