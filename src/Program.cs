@@ -99,10 +99,10 @@ namespace Cairsoft
                     else if (args.Length > 5 && args[5] != "24")
                         throw new ArgumentException("12 or 24");
                     edtDrapeau drapeau = value.Hour >= 12 ? edtDrapeau.PM : edtDrapeau.AM;
-                    return c => { c.EcritDateTime(value, zone, drapeau, aff); return Done(); };
+                    return c => { LearnByteOrder(c); c.EcritDateTime(value, zone, drapeau, aff); return Done(); };
                 case "period":
                     eMem periode = Enum.Parse<eMem>(args[3]);
-                    return c => { c.EcritPeriodeMem(periode); return Done(); };
+                    return c => { LearnByteOrder(c); c.EcritPeriodeMem(periode); return Done(); };
                 case "display":
                     eAfficheParam1 param1 = Enum.Parse<eAfficheParam1>(args[3]);
                     eAfficheParam2 param2 = Enum.Parse<eAfficheParam2>(args[4]);
@@ -112,6 +112,19 @@ namespace Cairsoft
                 default:
                     throw new ArgumentException("unknown command " + args[2]);
             }
+        }
+
+        /// <summary>
+        /// A HID write of numbers uses the byte order that command 0 reports, and each start runs
+        /// one command: read command 0 first.
+        /// </summary>
+        static void LearnByteOrder(BaseConnectionProtocol connection)
+        {
+            if (!(connection is ConnectionHID hid))
+                return;
+            BaseHIDCOM com = BaseHIDCOM.CreateHIDCOM(InfosCapteur.NomPort[SensorIndex]);
+            hid.LectureCmd0(com);
+            com.Close();
         }
 
         static bool Done()
@@ -148,9 +161,12 @@ namespace Cairsoft
             {
                 Console.WriteLine("Reference: " + InfosCapteur.RefDevice[i]);
                 Console.WriteLine("Name: " + InfosCapteur.Nom[i]);
-                Console.WriteLine("Period: " + InfosCapteur.ModeC[i]);
+                // A MODBUS read stores neither the period nor the clock.
+                if (InfosCapteur.ModeC[i] != 0)
+                    Console.WriteLine("Period: " + InfosCapteur.ModeC[i]);
                 DateTime clock = connection is ConnectionHID ? InfosCapteur.DtSensor : InfosCapteur.ReadTime[i];
-                Console.WriteLine("Clock: " + clock.ToString("yyyy-MM-dd HH:mm:ss"));
+                if (clock != DateTime.MinValue)
+                    Console.WriteLine("Clock: " + clock.ToString("yyyy-MM-dd HH:mm:ss"));
                 Console.WriteLine("Wear: " + InfosCapteur.Viellissement[i] + "%");
                 for (int cmp = 0; cmp < InfosCapteur.ParaName.GetLength(1); cmp++)
                 {

@@ -28,12 +28,14 @@ namespace Cairsoft.Tests
             return dir;
         }
 
-        public Bench(string example = null)
+        public Bench(string example = null, Action<Description> change = null)
         {
             if (example == null)
                 return;
             Device = Path.Combine(Folder, "device");
-            Sensor = Sensor.Start(Description.Load(Path.Combine(Root(), "stubs", example + ".txt")), Device, SensorLog);
+            Description description = Description.Load(Path.Combine(Root(), "stubs", example + ".txt"));
+            change?.Invoke(description);
+            Sensor = Sensor.Start(description, Device, SensorLog);
         }
 
         /// <summary>

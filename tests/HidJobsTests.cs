@@ -50,11 +50,12 @@ namespace Cairsoft.Tests
         [Fact]
         public void PeriodIsSetAndTheArchiveDeleted()
         {
-            using (Bench bench = new Bench("hid-cairsens"))
+            // A big-endian sensor: the period is written in the byte order that command 0 tells.
+            using (Bench bench = new Bench("hid-cairsens", d => d.BigEndian = true))
             {
-                Assert.Equal(0, bench.Run("hid", bench.Device, "period", "Mem15Minutes").code);
+                Assert.Equal(0, bench.Run("hid", bench.Device, "period", "Mem60Minutes").code);
                 string output = bench.Run("hid", bench.Device, "read").output;
-                Assert.Contains("Period: 15", output);
+                Assert.Contains("Period: 60", output);
                 Assert.Contains("Channel 1: NO2 (ppb), 0 values", output);
             }
         }

@@ -102,6 +102,8 @@ namespace Cairsoft.Tests
                 Assert.Contains("Name: Garden", output);
                 Assert.Contains("Wear: 76%", output);
                 Assert.Contains("Channel 0: O3/NO2 (ppb), 1 values, last 37", output);
+                Assert.DoesNotContain("Period:", output);
+                Assert.DoesNotContain("Clock:", output);
                 output = dust.Run("modbus", dust.Device, "read").output;
                 Assert.Contains("Channel 0: Dust (ppb), 1 values, last 25", output);
                 Assert.Contains("Channel 4:  (), 1 values, last 47", output);
