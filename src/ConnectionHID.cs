@@ -34,18 +34,24 @@ namespace Cairsoft
 
             InfosCapteur.DtSensor = DateTime.MinValue;
             BaseHIDCOM com = BaseHIDCOM.CreateHIDCOM(InfosCapteur.NomPort[Program.SensorIndex]);
-            InfosCapteur.Mesures.Clear();
-            // Command 0 must run first. It sets EndianType, which later BuildCmd calls use, and
-            // RefDevice, which names the CSV file.
-            LectureCmd0(com);
-            // Sensor-life data is read only for the CairsensV2 product ID.
-            if ( (com.product == msp430_HID_CairsensV2))
+            try
             {
-                LectureCairsens2000(com);
+                InfosCapteur.Mesures.Clear();
+                // Command 0 must run first. It sets EndianType, which later BuildCmd calls use,
+                // and RefDevice, which names the CSV file.
+                LectureCmd0(com);
+                // Sensor-life data is read only for the CairsensV2 product ID.
+                if ( (com.product == msp430_HID_CairsensV2))
+                {
+                    LectureCairsens2000(com);
+                }
+                LectureNom(com);
+                LectureDonnéesMem(com, worker);
             }
-            LectureNom(com);
-            LectureDonnéesMem(com, worker);
-            com.Close();
+            finally
+            {
+                com.Close();
+            }
         }
 
         public override bool IsMem1Heure()
@@ -96,6 +102,7 @@ namespace Cairsoft
             BaseHIDCOM com = BaseHIDCOM.CreateHIDCOM(InfosCapteur.NomPort[Program.SensorIndex]);
             if (com.EcritLitComm(cmds, out outputs) == false)
             {
+                com.Close();
                 return false;
             }
             com.Close();
@@ -174,7 +181,7 @@ namespace Cairsoft
             string s = "";
             // Each run appends to its own log file in the working directory, named by the start
             // time.
-            using (System.IO.StreamWriter file = new System.IO.StreamWriter("datamem"+StartDt.ToString("yyyyMMdd_hhmmss")+".txt", true))
+            using (System.IO.StreamWriter file = new System.IO.StreamWriter("datamem"+StartDt.ToString("yyyyMMdd_HHmmss")+".txt", true))
             {
                 file.WriteLine("Mesure n°" + rep.CurrentCmp.ToString());
                 file.WriteLine(rep.Dt.ToString() + " per " + rep.PeriodeArchive);
@@ -268,15 +275,16 @@ namespace Cairsoft
                     {
                         // Before the first frame, 5 s of silence resends command 3. After a frame
                         // has arrived, 30 s of silence is treated as a disconnect.
-                        if (DateTime.Now.Subtract(star).Seconds > 5)
+                        if (DateTime.Now.Subtract(star).TotalSeconds > 5)
                         {
                             if (FirstFrame == false)
                             {
                                 com.Send(Cmd3.BuildCmd(InfosCapteur.EndianType));
+                                star = DateTime.Now;
                             }
                             else
                             {
-                                if (DateTime.Now.Subtract(star).Seconds > 30)
+                                if (DateTime.Now.Subtract(star).TotalSeconds > 30)
                                 {
                                     throw new InvalidOperationException("Device disconnected");
                                 }
@@ -314,7 +322,7 @@ namespace Cairsoft
                 }
             }
      
-            using (System.IO.StreamWriter file = new System.IO.StreamWriter(@Program.DataPath+"Raw_"+InfosCapteur.RefDevice[Program.SensorIndex] + "(" + StartDt.ToString("yyyyMMdd_hhmmss") + ").csv", true))
+            using (System.IO.StreamWriter file = new System.IO.StreamWriter(@Program.DataPath+"Raw_"+InfosCapteur.RefDevice[Program.SensorIndex] + "(" + StartDt.ToString("yyyyMMdd_HHmmss") + ").csv", true))
             {
                 InfosCapteur.ParaCount[Program.SensorIndex] = InfosCapteur.ListNom.Count;
                 InfosCapteur.TotalValue[Program.SensorIndex] = InfosCapteur.Mesures.Count;

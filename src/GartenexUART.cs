@@ -142,9 +142,9 @@ namespace Cairsoft
             #region Ref
             if (Referenceset==true)
             {
-                // DIFFER stays at whatever was last set, and only ReadModeUART case 1 sets it.
-                // Once it is 0x11, every frame built with Referenceset true takes SetReference at
-                // bytes 19..25 instead of Reference at 10..17.
+                // DIFFER stays at whatever was last set. ReadModeUART case 1 sets 0x11 for its
+                // frame alone; while it is 0x11, a frame built with Referenceset true takes
+                // SetReference at bytes 19..25 instead of Reference at 10..17.
                 if(DIFFER[0]==0X11)
                 {
                     #region Cmd usb dce 07 44 01 02 06 05 03 23 B0 03
@@ -603,9 +603,9 @@ namespace Cairsoft
                 BaseHIDCOM.WriteToFileDDP("Send", data);
                 com.Write(data, 0, data.Length);
             }
-            catch
+            catch (Exception ex)
             {
-
+                ToolBox.EcrireLog("Erreur: " + MethodBase.GetCurrentMethod().ToString() + " " + ex.Message);
             }
         }
         #endregion
@@ -782,11 +782,13 @@ namespace Cairsoft
                         byte UartOnOff = data[19];
                     }
                     #endregion
+                    // CoefPPB goes back to 1 before CairsensDetail, which sets it for two-byte
+                    // sensors.
+                    InfosCapteur.CoefPPB = 1;
                     // This runs for any of the three lengths. If neither branch refreshed
                     // Reference, it sees the previous one.
                     CairsensDetail(Reference);
 
-                    InfosCapteur.CoefPPB = 1;
                     InfosCapteur.ModeC[Program.SensorIndex] = 1;
 
                 }
@@ -872,7 +874,9 @@ namespace Cairsoft
                                 else
                                     len = 46 + 1;
 
-                                for (i = 0; i < len; i++)
+                                // The two-byte form always reads ten pairs, bytes 30-49, whatever
+                                // len is.
+                                for (i = 0; i < 10; i++)
                                 {
                                     // Little-endian pairs from byte 30: i = 0 gives data[31] * 256
                                     // + data[30], i = 1 gives data[33] * 256 + data[32].
@@ -1113,6 +1117,8 @@ namespace Cairsoft
                             SetReference[6] = (byte)time.Second;
 
                             SendTrame(serialPort, TrameSetDataLog);
+                            // Only TrameSetDataLog is long enough for the seven bytes.
+                            DIFFER[0] = 0;
                             break;
 
                         case 2:
@@ -1215,15 +1221,14 @@ namespace Cairsoft
             NbRecords += i;
             string ss = "";
             var NowTime = DateTime.Now;
-            // hh is the 12-hour clock and the file is opened in append mode, so runs in the same
-            // minute twelve hours apart share one file.
-            using (StreamWriter sw = new StreamWriter(@"datamemDDP" + NowTime.ToString("yyyyMMdd_hhmm") + ".txt", true))
+            // The file is opened in append mode, so runs in the same minute share one file.
+            using (StreamWriter sw = new StreamWriter(@"datamemDDP" + NowTime.ToString("yyyyMMdd_HHmm") + ".txt", true))
             {
                 sw.WriteLine("Mesure n°" + y);
                 // Datex[i - 1] is the date of the last record in this chunk.
                 InfosCapteur.DownloadDate = InfosCapteur.ParaName[Program.SensorIndex, y] + " : " + Datex[i - 1].ToString();
                 sw.WriteLine(Datex[i - 1] + " per " + InfosCapteur.ModeC[Program.SensorIndex]);
-                for (int j = 0; j < (i - 1); j++)
+                for (int j = 0; j < i; j++)
                 {
                     if (j > 0) ss += " ";
                     ss += Values[j].ToString();
@@ -1244,7 +1249,7 @@ namespace Cairsoft
             // DecodeTrame, so it happens once after all five channels.
             if (y == 4 && (bytevalue[22] == 255 && bytevalue[23] == 255 || NbRecords >= 2880))
             {
-                using (StreamWriter sw = new StreamWriter(Program.DataPath + "RawDDP_" + InfosCapteur.RefDevice[Program.SensorIndex] + "(" + NowTime.ToString("yyyyMMdd_hhmmss") + ").csv", true))
+                using (StreamWriter sw = new StreamWriter(Program.DataPath + "RawDDP_" + InfosCapteur.RefDevice[Program.SensorIndex] + "(" + NowTime.ToString("yyyyMMdd_HHmmss") + ").csv", true))
                 {
                     string header = "Date,";
                     foreach (var row in InfosCapteur.ListNomUART)
@@ -1402,7 +1407,8 @@ namespace Cairsoft
                     case 'V':
                         Is2Octect = true;
                         InfosCapteur.ParaUnit[Program.SensorIndex, 0] = "ppm";
-                        if (Reference[11] == 65)  //traiter ici le cas CWx000PPV ==2M5NC
+                        // sRefM[11] is the first hex digit of the reference's last byte.
+                        if (sRefM[11] == 65)  //traiter ici le cas CWx000PPV ==2M5NC
                         {
                             Is2Octect = false;
                         }
@@ -1418,15 +1424,15 @@ namespace Cairsoft
                 if (Is2Octect)
                 {
                     #region Detection Coeff
-                    if (sRefM.Substring(1, 3) == "COV" || sRefM.Substring(1, 3) == "CIV")
+                    if (sRefM.Substring(0, 3) == "COV" || sRefM.Substring(0, 3) == "CIV")
                         InfosCapteur.CoefPPB = 1;
-                    if (sRefM.Substring(1, 3) == "HHV" || sRefM.Substring(1, 3) == "MHV" || sRefM.Substring(1, 3) == "CNB")
+                    if (sRefM.Substring(0, 3) == "HHV" || sRefM.Substring(0, 3) == "MHV" || sRefM.Substring(0, 3) == "CNB")
                         InfosCapteur.CoefPPB = 1;
-                    if (sRefM.Substring(1, 3) == "CHM" || sRefM.Substring(1, 3) == "CCM" || sRefM.Substring(1, 3) == "CSM")
+                    if (sRefM.Substring(0, 3) == "CHM" || sRefM.Substring(0, 3) == "CCM" || sRefM.Substring(0, 3) == "CSM")
                         InfosCapteur.CoefPPB = 4;
-                    if (sRefM.Substring(1, 3) == "CHV")
+                    if (sRefM.Substring(0, 3) == "CHV")
                         InfosCapteur.CoefPPB = 10;
-                    if (sRefM.Substring(1, 3) == "CAV")
+                    if (sRefM.Substring(0, 3) == "CAV")
                         InfosCapteur.CoefPPB = 100;
                     #endregion
                 }
@@ -1446,8 +1452,10 @@ namespace Cairsoft
         /// <param name="sendconfig"></param>
         public static void ReadModeMODBUS(int sendconfig)
         {
-            // Cleared here so a caller can wait for DecodeTrame to set "Done".
+            // Cleared here so a caller can wait for DecodeTrame to set "Done", and so the reply
+            // fills trameRecept from 0 whatever an earlier exchange left.
             sRef = "";
+            NmbRX = 0;
             GartenexUart.sendconfig = sendconfig;
             using (PortCom serialPort = new PortCom(InfosCapteur.NomPort[Program.SensorIndex]))
             {

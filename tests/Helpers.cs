@@ -39,11 +39,13 @@ namespace Cairsoft.Tests
         }
 
         /// <summary>
-        /// Points the program's files at this folder, for the tests that call its classes.
+        /// Points the program's files at this folder and its port at the stand-in, for the tests
+        /// that call its classes.
         /// </summary>
         public void Here()
         {
             Program.DataPath = Folder + Path.DirectorySeparatorChar;
+            InfosCapteur.NomPort[Program.SensorIndex] = Device;
         }
 
         public string Log

@@ -115,7 +115,6 @@ namespace Cairsoft.Tests
         {
             using (Bench bench = new Bench("gartenex-dust"))
             {
-                InfosCapteur.NomPort[Program.SensorIndex] = bench.Device;
                 InfosCapteur.UART_Gartenex[Program.SensorIndex] = true;
                 bench.Here();
                 for (int i = 0; i < 2; i++)

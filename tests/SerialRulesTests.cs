@@ -10,21 +10,27 @@ namespace Cairsoft.Tests
         static readonly byte[] Reference = Encoding.ASCII.GetBytes("CNB").Concat(new byte[] { 1, 2, 0x0A, 0x0B, 0x0C }).ToArray();
 
         /// <summary>
-        /// A 32-byte 0x1D reply: FF 02 L 22, the reference at 10, the code at 18, the wear at 27,
-        /// the CRC, then 03.
+        /// A reply of this length: FF 02 L 22, the code at 18, what fill writes, the CRC, then 03.
         /// </summary>
-        static byte[] ReferenceReply(byte wear)
+        static byte[] Reply(int length, byte code, Action<byte[]> fill)
         {
-            byte[] frame = new byte[32];
-            new byte[] { 0xFF, 0x02, 29, 0x22 }.CopyTo(frame, 0);
-            Reference.CopyTo(frame, 10);
-            frame[18] = 0x1D;
-            frame[27] = wear;
-            int crc = GartenexUart.CalculCrc(frame, 2, 27);
-            frame[29] = (byte)crc;
-            frame[30] = (byte)(crc >> 8);
-            frame[31] = 0x03;
+            byte[] frame = new byte[length];
+            new byte[] { 0xFF, 0x02, (byte)(length - 3), 0x22 }.CopyTo(frame, 0);
+            frame[18] = code;
+            fill(frame);
+            int crc = GartenexUart.CalculCrc(frame, 2, length - 5);
+            frame[length - 3] = (byte)crc;
+            frame[length - 2] = (byte)(crc >> 8);
+            frame[length - 1] = 0x03;
             return frame;
+        }
+
+        /// <summary>
+        /// A 32-byte 0x1D reply: the reference at 10, the wear at 27.
+        /// </summary>
+        static byte[] ReferenceReply(byte wear, byte[] reference = null)
+        {
+            return Reply(32, 0x1D, frame => { (reference ?? Reference).CopyTo(frame, 10); frame[27] = wear; });
         }
 
         static void Receive(byte[] bytes)
@@ -84,17 +90,35 @@ namespace Cairsoft.Tests
         [Fact]
         public void CoefPPBOfATwoByteReference()
         {
-            byte[] reference = Encoding.ASCII.GetBytes("CHV").Concat(new byte[9]).ToArray();
-            GartenexUart.sRefM = "CCHV0102030405";
-            GartenexUart.Is2Octect = true;
-            InfosCapteur.CoefPPB = 1;
-            GartenexUart.CairsensDetail(reference);
+            byte[] reference = Encoding.ASCII.GetBytes("CHV").Concat(new byte[] { 1, 2, 3, 4, 0x0A }).ToArray();
+            GartenexUart.DecodeTrame(ReferenceReply(192, reference));
+            Assert.Equal("CHV010203040A", GartenexUart.sRefM);
             Assert.Equal(10, InfosCapteur.CoefPPB);
-            // A reference whose byte 11 is 'A' is read on one byte: no coefficient.
-            reference[11] = 65;
-            InfosCapteur.CoefPPB = 1;
-            GartenexUart.CairsensDetail(reference);
+            // A reference whose character 11 is 'A' is read on one byte: no coefficient.
+            reference[7] = 0xA5;
+            GartenexUart.DecodeTrame(ReferenceReply(192, reference));
             Assert.Equal(1, InfosCapteur.CoefPPB);
+        }
+
+        [Fact]
+        public void DustFrameOfTwoByteValuesIsDecoded()
+        {
+            GartenexUart.sRef = "";
+            GartenexUart.DecodeTrame(Reply(55, 0x0D, frame => frame[19] = 1));
+            Assert.Equal("Done", GartenexUart.sRef);
+        }
+
+        [Fact]
+        public void PeriodIsSentAfterTheDataLogFrame()
+        {
+            using (Bench bench = new Bench("gartenex-dust"))
+            {
+                InfosCapteur.UART_Gartenex[Program.SensorIndex] = true;
+                bench.Here();
+                GartenexUart.ReadModeUART(1);
+                GartenexUart.ReadModeUART(8);
+                Assert.Contains("gartenex 48", bench.Log);
+            }
         }
 
         [Fact]
@@ -102,7 +126,6 @@ namespace Cairsoft.Tests
         {
             using (Bench bench = new Bench("gartenex-gas"))
             {
-                InfosCapteur.NomPort[Program.SensorIndex] = bench.Device;
                 bench.Here();
                 new ConnectionData().EcritDateTime(new DateTime(2024, 3, 5, 15, 7, 0), edtZone.Europe, edtDrapeau.PM, edtFlag2412.Aff24);
                 Assert.Contains("DDP Send FF-02-0C-02-24-20-02-05-02-01-03-07-00-01-01-03", bench.File("log.txt"));
@@ -137,6 +160,21 @@ namespace Cairsoft.Tests
             Assert.Equal("Garden", InfosCapteur.Nom[Program.SensorIndex]);
             Assert.Equal("Done", GartenexUart.sRef);
             Assert.Equal(0, GartenexUart.NmbRX);
+        }
+
+        [Fact]
+        public void ModbusReplyAfterOneCutShortIsRead()
+        {
+            using (Bench bench = new Bench("modbus-gas"))
+            {
+                InfosCapteur.UART_Gartenex[Program.SensorIndex] = false;
+                bench.Here();
+                GartenexUart.sRefM = "";
+                foreach (byte b in NameReply("Garden").Take(5))
+                    GartenexUart.RecepDataMODBUS(b);
+                GartenexUart.ReadModeMODBUS(0);
+                Assert.Equal("CCB0A0B0C0D0E", GartenexUart.sRefM);
+            }
         }
 
         [Fact]
