@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using SensorStandIn;
 using Xunit;
 
@@ -40,10 +41,12 @@ namespace Cairsoft.Tests
 
         /// <summary>
         /// Points the program's files at this folder and its port at the stand-in, for the tests
-        /// that call its classes.
+        /// that call its classes. Their serial replies are handled on pool threads, and the test
+        /// host keeps two of those blocked, as many as a two-core machine starts with.
         /// </summary>
         public void Here()
         {
+            ThreadPool.SetMinThreads(8, 8);
             Program.DataPath = Folder + Path.DirectorySeparatorChar;
             InfosCapteur.NomPort[Program.SensorIndex] = Device;
         }
