@@ -158,17 +158,17 @@ namespace Cairsoft
             {
                 Drapo = "01";
             }
-            string affichge;
+            string affichage;
             if (Aff == edtFlag2412.Aff12)
             {
-                affichge = "00";
+                affichage = "00";
             }
             else
             {
-                affichge = "01";
+                affichage = "01";
             }
 
-            hmsms = hmsms + Drapo + affichge;
+            hmsms = hmsms + Drapo + affichage;
             string datetime = year + month + day + SemWeekDay;
             // Tuesday 5 March 2024 at 15:07, zone not US, PM, 24h display gives FF020C02 2420 02
             // 05 02 01 0307 00 01 01 03 (spaces added here for reading).

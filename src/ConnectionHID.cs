@@ -121,8 +121,8 @@ namespace Cairsoft
             {
                 return false;
             }
-            Esa.Mod5.RepCommand12 CmdRepWrite = new Esa.Mod5.RepCommand12(outputs);
-            InfosCapteur.Nom[Program.SensorIndex] = CmdRepWrite.Identify;
+            Esa.Mod5.RepCommand12 CmdRep12 = new Esa.Mod5.RepCommand12(outputs);
+            InfosCapteur.Nom[Program.SensorIndex] = CmdRep12.Identify;
             return true;
 
         }
@@ -265,7 +265,7 @@ namespace Cairsoft
             {
                 Boolean FirstFrame = false;
                 int lastProgress = 0;
-                DateTime star = DateTime.Now;
+                DateTime start = DateTime.Now;
                 while (true)
                 {
                     if (com.IsConnected() == false)
@@ -275,16 +275,16 @@ namespace Cairsoft
                     {
                         // Before the first frame, 5 s of silence resends command 3. After a frame
                         // has arrived, 30 s of silence is treated as a disconnect.
-                        if (DateTime.Now.Subtract(star).TotalSeconds > 5)
+                        if (DateTime.Now.Subtract(start).TotalSeconds > 5)
                         {
                             if (FirstFrame == false)
                             {
                                 com.Send(Cmd3.BuildCmd(InfosCapteur.EndianType));
-                                star = DateTime.Now;
+                                start = DateTime.Now;
                             }
                             else
                             {
-                                if (DateTime.Now.Subtract(star).TotalSeconds > 30)
+                                if (DateTime.Now.Subtract(start).TotalSeconds > 30)
                                 {
                                     throw new InvalidOperationException("Device disconnected");
                                 }
@@ -294,7 +294,7 @@ namespace Cairsoft
                     else
                     {
                         FirstFrame = true;
-                        star = DateTime.Now;
+                        start = DateTime.Now;
                         Esa.Mod5.RepCommand3 CmdRep3 = new Esa.Mod5.RepCommand3(outputs, InfosCapteur.EndianType);
                         // A frame with no records marks the end of the archive.
                         if (CmdRep3.Nb == 0)

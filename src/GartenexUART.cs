@@ -75,7 +75,7 @@ namespace Cairsoft
         /// Keys are record indexes within one chunk and are overwritten by each chunk; 20 is only
         /// the initial capacity.
         /// </summary>
-        public static Dictionary<int, DateTime> Datex = new Dictionary<int, DateTime>(20);
+        public static Dictionary<int, DateTime> Dates = new Dictionary<int, DateTime>(20);
         public static bool IsReadArchiveFlag = false;
         public static byte[] Reference = new byte[8] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
         /// <summary>
@@ -1030,7 +1030,7 @@ namespace Cairsoft
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        static public void port_OnReceiveDatazz(object sender, SerialDataReceivedEventArgs e)
+        static public void port_OnReceiveData(object sender, SerialDataReceivedEventArgs e)
         {
             try
             {
@@ -1091,7 +1091,7 @@ namespace Cairsoft
                 using (PortCom serialPort = new PortCom(InfosCapteur.NomPort[Program.SensorIndex]))
                 {
                     // The handler is attached before sending so that an early reply is not missed.
-                    serialPort.DataReceived += port_OnReceiveDatazz;
+                    serialPort.DataReceived += port_OnReceiveData;
                     switch (sendconfigP)
                     {
                         case 0:  //REF
@@ -1210,11 +1210,11 @@ namespace Cairsoft
                 // count, both in InfosCapteur.EndianType.
                 pos = 26 + 8 * i;
                 Values[i] = Esa.Mod5.ConvertFromBin.ToFloat(bytevalue, pos, InfosCapteur.EndianType);
-                var EpochDayBeforeunixtimestamp = Esa.Mod5.ConvertFromBin.ToUInt32(bytevalue, pos + 4, InfosCapteur.EndianType);
+                var unixSeconds = Esa.Mod5.ConvertFromBin.ToUInt32(bytevalue, pos + 4, InfosCapteur.EndianType);
                 // FromUnixTimeSeconds has offset zero, so .DateTime is the UTC clock value with
                 // Kind Unspecified.
-                Datex[i] = DateTimeOffset.FromUnixTimeSeconds(EpochDayBeforeunixtimestamp).DateTime;
-                InfosCapteur.ChargeInfoCapteur(Datex[i], Values[i], y);
+                Dates[i] = DateTimeOffset.FromUnixTimeSeconds(unixSeconds).DateTime;
+                InfosCapteur.ChargeInfoCapteur(Dates[i], Values[i], y);
                 i += 1;
                 val += 1;
             } while (pos != bytevalue.Length - 13);
@@ -1225,9 +1225,9 @@ namespace Cairsoft
             using (StreamWriter sw = new StreamWriter(@"datamemDDP" + NowTime.ToString("yyyyMMdd_HHmm") + ".txt", true))
             {
                 sw.WriteLine("Mesure n°" + y);
-                // Datex[i - 1] is the date of the last record in this chunk.
-                InfosCapteur.DownloadDate = InfosCapteur.ParaName[Program.SensorIndex, y] + " : " + Datex[i - 1].ToString();
-                sw.WriteLine(Datex[i - 1] + " per " + InfosCapteur.ModeC[Program.SensorIndex]);
+                // Dates[i - 1] is the date of the last record in this chunk.
+                InfosCapteur.DownloadDate = InfosCapteur.ParaName[Program.SensorIndex, y] + " : " + Dates[i - 1].ToString();
+                sw.WriteLine(Dates[i - 1] + " per " + InfosCapteur.ModeC[Program.SensorIndex]);
                 for (int j = 0; j < i; j++)
                 {
                     if (j > 0) ss += " ";
@@ -1463,7 +1463,7 @@ namespace Cairsoft
                 if (!serialPort.IsOpen)
                     serialPort.Open();
 
-                serialPort.DataReceived += port_OnReceiveDatazz;
+                serialPort.DataReceived += port_OnReceiveData;
                 switch (sendconfig)
                 {
                     case 0:  //reference
