@@ -20,10 +20,6 @@ namespace Cairsoft
         public const byte NACK = 0x15;
         public const byte RSP = 0x30;
         public const byte RSP_REP = 0x35;
-        /// <summary>
-        /// DecodeTrame switches on literal numbers rather than on these constants, so editing a
-        /// constant here does not change decoding.
-        /// </summary>
         public const byte RSP_CMD_REF = 0x1D;
         public const byte RSP_CMD_UARTCONFIG = 0x57;
         public const byte RSP_CMD_INST = 0x13;
@@ -640,7 +636,7 @@ namespace Cairsoft
                 {
                     // The window is the last four bytes received. Octect1 is the oldest, so this
                     // matches FF 02 L X.
-                    if (Octect1 == 0xff && Octect2 == 0x02)
+                    if (Octect1 == SYNC && Octect2 == STX)
                     {
                         NmbRX = 4;
                         trameRecept[0] = Octect1;
@@ -655,7 +651,7 @@ namespace Cairsoft
                         Octect3 = 0;
                         Octect4 = 0;
                     }
-                    else if (Octect1 == 0x02)
+                    else if (Octect1 == STX)
                     {
                         NmbRX = 4;
                         trameRecept[0] = Octect1;
@@ -685,7 +681,7 @@ namespace Cairsoft
                     // Only a frame ending in ETX 0x03 is decoded. Anything else is dropped
                     // silently, and hunting restarts with the next byte without rescanning the
                     // dropped ones.
-                    if (dat == 3)
+                    if (dat == ETX)
                     {
                         DecodeTrame(newArray);
                     }
@@ -730,7 +726,7 @@ namespace Cairsoft
                 // These are total lengths 26, 32 and 45, that is L = 23, 29 and 42.
                 if (data.Length == 26 || data.Length == 32 || data.Length == 45)
                 {
-                    if ((0x1D == data[18]) || (0x13 == data[18]))
+                    if ((RSP_CMD_REF == data[18]) || (RSP_CMD_INST == data[18]))
                     {
                         #region Cairsens Detail
                         Is2Octect = true;
@@ -754,7 +750,7 @@ namespace Cairsoft
                         sRefM += Reference[7].ToString("X02");
                         #endregion
                     }
-                    if (0x1D == data[19])
+                    if (RSP_CMD_REF == data[19])
                     {
                         #region Cairsens Detail
                         Is2Octect = true;
@@ -776,7 +772,7 @@ namespace Cairsoft
                         #endregion
                     }
                     #region UART
-                    if (0x57 == data[18])
+                    if (RSP_CMD_UARTCONFIG == data[18])
                     {
                         byte UartNum = data[20];
                         byte UartOnOff = data[19];
@@ -797,7 +793,7 @@ namespace Cairsoft
                 switch (data[18])
                 {
                     #region Cairsens
-                    case 0x13:
+                    case RSP_CMD_INST:
                         {
                             int value = 0;
 
@@ -860,7 +856,7 @@ namespace Cairsoft
                     #endregion
 
                     #region Cairsens SPM
-                    case 0x0D:
+                    case RSP_CMD_SPM:
                         {
                             Is2Octect = false;
                             // 55 bytes means L = 52. Only then are the values 16-bit words.
@@ -905,7 +901,7 @@ namespace Cairsoft
                         }
                     #endregion
 
-                    case 0x1D:
+                    case RSP_CMD_REF:
                         // For 0x1D replies the wear byte is at 27, with the same formula as for
                         // 0x13. A byte cannot exceed 255, so no upper check is needed.
                         VERSION_MAJ = data[27];

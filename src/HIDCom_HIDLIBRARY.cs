@@ -31,9 +31,8 @@ namespace Cairsoft
             _device = new HIDDevice(DeviceStr, true, true);
             product = _device.productInfo.PID;
 
-            // Devices with VID 0x04D8 (the pic32 vendor ID in ConnectionHID) use report byte 0x00.
-            // Every other device uses 0x3F.
-            if (_device.productInfo.VID == 0x04D8)
+            // Devices with the pic32 vendor ID use report byte 0x00. Every other device uses 0x3F.
+            if (_device.productInfo.VID == ConnectionHID.pic32_HIDVendorId)
             {
                 First_Byte = 0x00;
             }
