@@ -48,8 +48,6 @@ namespace Cairsoft
                         {
                             GartenexUart.DIFFER[0] = 19;
                             GartenexUart.SetReference[0] = (byte) GartenexUart.measure;
-                            GartenexUart.SetReference[1] = GartenexUart.SetReference[1];
-                            GartenexUart.SetReference[2] = GartenexUart.SetReference[2];
                             GartenexUart.ReadModeUART(6);
                         } while (GartenexUart.measure != 5);
                         break;
@@ -96,7 +94,7 @@ namespace Cairsoft
             using (PortCom com = new PortCom(InfosCapteur.NomPort[Program.SensorIndex]))
             {
                 com.EnvoiT(cmd);
-                Jour jour = com.ReceptionT();
+                com.ReceptionT();
             }
         }
 
@@ -110,7 +108,7 @@ namespace Cairsoft
 
             string day = value.Day.ToString("D2");
             // The month is sent zero-based, so March is "02".
-            string month = String.Format("{0:00}",(int)(value.Month - 1));
+            string month = String.Format("{0:00}",value.Month - 1);
             string year = value.ToString("yyyy");
             // The year is sent with its halves swapped, so 2024 becomes "2420".
             year = year.Substring(2, 2) + year.Substring(0, 2);
@@ -176,7 +174,7 @@ namespace Cairsoft
             using (PortCom com = new PortCom(InfosCapteur.NomPort[Program.SensorIndex]))
             {
                 com.EnvoiT(cmd);
-                Jour jour = com.ReceptionT();
+                com.ReceptionT();
             }
         }
 
@@ -189,11 +187,10 @@ namespace Cairsoft
             // Only 2 to 15 characters are sent. Any other length sends nothing and returns false.
             if (value.Length > 1 && value.Length <= 15)
             {
-                byte[] bytes = new byte[value.Length];
                 string[] hexchar = new string[value.Length];
                 // Characters outside ASCII are encoded as '?', so the byte count always equals
                 // value.Length.
-                bytes = Encoding.ASCII.GetBytes(value);
+                byte[] bytes = Encoding.ASCII.GetBytes(value);
                 for (int i = 0; i < bytes.Length; i++)
                 {
                     hexchar[i] = bytes[i].ToString("X2");
@@ -211,7 +208,7 @@ namespace Cairsoft
                 using (PortCom com = new PortCom(InfosCapteur.NomPort[Program.SensorIndex]))
                 {
                     com.EnvoiT(cmd);
-                    Jour jour = com.ReceptionT();
+                    com.ReceptionT();
                 }
                 return true;
             }
@@ -242,7 +239,7 @@ namespace Cairsoft
             using (PortCom com = new PortCom(InfosCapteur.NomPort[Program.SensorIndex]))
             {
                 com.EnvoiT(cmd);
-                Jour jour = com.ReceptionT();
+                com.ReceptionT();
             }
         }
 

@@ -331,12 +331,11 @@ namespace Cairsoft
                 foreach (KeyValuePair<int, string> t in InfosCapteur.ListNom)
                 {
                     head += t.Value + ",";
-                    InfosCapteur.ParaName[Program.SensorIndex, cpt] = t.Value.ToString();
+                    InfosCapteur.ParaName[Program.SensorIndex, cpt] = t.Value;
                     var substr = new[] { ")", "(" ," "};
                     // "CO (ppb)" splits into name "CO" and unit "ppb". A single word gets the unit
                     // "ppb". cpt is the position in ListNom, not the channel key.
                     var li = t.Value.Split(substr, StringSplitOptions.RemoveEmptyEntries);
-                    var nbl = li.Length;
                     foreach (string tmp in li)
                     {
                         InfosCapteur.ParaName[Program.SensorIndex, cpt] = li[0];

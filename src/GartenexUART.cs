@@ -211,10 +211,6 @@ namespace Cairsoft
             // zero, which is the test DecodeTrame applies to replies.
             Data[Data[2]] = System.Convert.ToByte(crc & 0xFF); //low crc
             Data[Data[2] + 1] = System.Convert.ToByte((crc >> 8) & 0xFF); //high crc
-
-            // For a correctly filled frame this check over bytes 2..L+1, CRC bytes included, gives
-            // 0.
-            crc =CalculCrc(Data,2,Data[2]);
             return Data;
         }
 
@@ -811,7 +807,6 @@ namespace Cairsoft
                                 else
                                     value = data[19];
 
-                                var val = Esa.Mod5.ConvertFromBin.ToFloat(data, 19, InfosCapteur.EndianType);
                                 // Slot 0 is replaced by a one-element array, so only the latest
                                 // instant reading is kept.
                                 InfosCapteur.DataValue1[Program.SensorIndex, 0] = new double[1];
@@ -958,7 +953,6 @@ namespace Cairsoft
                         break;
                     case 0x55:
                         {
-                            int k = 0;
                             SelectedCnt = 20;
 
                             // Bytes 22-23 of the reply go into SetReference[1..2]. With DIFFER
@@ -1095,8 +1089,7 @@ namespace Cairsoft
                             break;
 
                         case 1:
-                            byte[] databyte = new byte[6];
-                            DateTime time = Convert.ToDateTime(DateTime.Now);
+                            DateTime time = DateTime.Now;
 
                             byte[] b = Esa.Mod5.ConvertToBin.FromUInt16((UInt16)time.Year, InfosCapteur.EndianType);
 

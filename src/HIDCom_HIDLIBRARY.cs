@@ -37,7 +37,7 @@ namespace Cairsoft
                 First_Byte = 0x00;
             }
 
-            _device.dataReceived += new HIDDevice.dataReceivedEvent( AsyncReceive);
+            _device.dataReceived += AsyncReceive;
 
             // A Stop command is sent as soon as the device is opened.
             Esa.Mod5.Command4 CmdWritemod = new Esa.Mod5.Command4();
