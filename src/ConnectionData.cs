@@ -269,8 +269,5 @@ namespace Cairsoft
                     return true;
             }
         }
-        
-        public static int pos = 0;
-        public static int measure = 0;
     }
 }
