@@ -704,7 +704,7 @@ namespace Cairsoft
                 int i;
                 int len;
                 UInt32[] AddDec = new UInt32[256];
-                byte VERSION_MAJ = 0;
+                byte usure = 0;
 
                 // The range covers the length byte through both CRC bytes. With the low byte first
                 // and the reflected polynomial, a frame received intact leaves 0, so any other
@@ -815,14 +815,14 @@ namespace Cairsoft
                             InfosCapteur.TotalValue[Program.SensorIndex] = 1;
 
                             #region Viellissement
-                            VERSION_MAJ = data[20];
+                            usure = data[20];
                             // Wear is only read when the top bit is set: d = (b - 128) / 127 *
                             // 100. For example 192 gives 50.39, so 50 percent wear and SenLife 50;
                             // 128 gives 0 and 255 gives 100. Convert.ToInt32 rounds to the nearest
                             // value, ties to even.
-                            if ((VERSION_MAJ >= 128) && (VERSION_MAJ <= 255))
+                            if ((usure >= 128) && (usure <= 255))
                             {
-                                double d = VERSION_MAJ - 128;
+                                double d = usure - 128;
                                 d = d / 127;
                                 d = d * 100;
                                 int v = 100 - Convert.ToInt32(d);
@@ -899,10 +899,10 @@ namespace Cairsoft
                     case RSP_CMD_REF:
                         // For 0x1D replies the wear byte is at 27, with the same formula as for
                         // 0x13. A byte cannot exceed 255, so no upper check is needed.
-                        VERSION_MAJ = data[27];
-                        if ((VERSION_MAJ >= 128))
+                        usure = data[27];
+                        if ((usure >= 128))
                         {
-                            double d = VERSION_MAJ - 128;
+                            double d = usure - 128;
                             d = d / 127;
                             d = d * 100;
                             int v = 100 - Convert.ToInt32(d);
@@ -1062,8 +1062,8 @@ namespace Cairsoft
         public static void RecepDataMODBUS(byte dat)
         {
             trameRecept[NmbRX++] = dat;
-            byte[] y = ModbusUart.CopyRange(trameRecept, 0, NmbRX);
-            ModbusUart.DecodeTrame(y);
+            byte[] trame = ModbusUart.CopyRange(trameRecept, 0, NmbRX);
+            ModbusUart.DecodeTrame(trame);
         }
         #endregion
         #region Read Mode UART
@@ -1151,7 +1151,7 @@ namespace Cairsoft
         }
         #endregion
 
-        public static void ChargeInfoCapteur(byte[] bytevalue, int y)
+        public static void ChargeInfoCapteur(byte[] bytevalue, int cmp)
         {
             int i = 0;
 
@@ -1159,19 +1159,19 @@ namespace Cairsoft
             switch (bytevalue[20])
             {
                 case 0x15:
-                    InfosCapteur.ParaName[Program.SensorIndex, y] = "PM 10";
+                    InfosCapteur.ParaName[Program.SensorIndex, cmp] = "PM 10";
                     break;
                 case 0x16:
-                    InfosCapteur.ParaName[Program.SensorIndex, y] = "PM 2.5";
+                    InfosCapteur.ParaName[Program.SensorIndex, cmp] = "PM 2.5";
                     break;
                 case 0x1A:
-                    InfosCapteur.ParaName[Program.SensorIndex, y] = "PM 1";
+                    InfosCapteur.ParaName[Program.SensorIndex, cmp] = "PM 1";
                     break;
                 case 0x05:
-                    InfosCapteur.ParaName[Program.SensorIndex, y] = "InternalTC";
+                    InfosCapteur.ParaName[Program.SensorIndex, cmp] = "InternalTC";
                     break;
                 case 0x06:
-                    InfosCapteur.ParaName[Program.SensorIndex, y] = "InternalHR";
+                    InfosCapteur.ParaName[Program.SensorIndex, cmp] = "InternalHR";
                     break;
                 default:
                     break;
@@ -1179,13 +1179,13 @@ namespace Cairsoft
             switch (bytevalue[21])
             {
                 case 0x02:
-                    InfosCapteur.ParaUnit[Program.SensorIndex, y] = "μg/m3";
+                    InfosCapteur.ParaUnit[Program.SensorIndex, cmp] = "μg/m3";
                     break;
                 case 0x05:
-                    InfosCapteur.ParaUnit[Program.SensorIndex, y] = "degreC";
+                    InfosCapteur.ParaUnit[Program.SensorIndex, cmp] = "degreC";
                     break;
                 case 0x03:
-                    InfosCapteur.ParaUnit[Program.SensorIndex, y] = "percent";
+                    InfosCapteur.ParaUnit[Program.SensorIndex, cmp] = "percent";
                     break;
                 default:
                     break;
@@ -1203,7 +1203,7 @@ namespace Cairsoft
                 // FromUnixTimeSeconds has offset zero, so .DateTime is the UTC clock value with
                 // Kind Unspecified.
                 Dates[i] = DateTimeOffset.FromUnixTimeSeconds(unixSeconds).DateTime;
-                InfosCapteur.ChargeInfoCapteur(Dates[i], Values[i], y);
+                InfosCapteur.ChargeInfoCapteur(Dates[i], Values[i], cmp);
                 i += 1;
                 val += 1;
             } while (pos != bytevalue.Length - 13);
@@ -1213,9 +1213,9 @@ namespace Cairsoft
             // The file is opened in append mode, so runs in the same minute share one file.
             using (StreamWriter sw = new StreamWriter(@"datamemDDP" + NowTime.ToString("yyyyMMdd_HHmm") + ".txt", true))
             {
-                sw.WriteLine("Mesure n°" + y);
+                sw.WriteLine("Mesure n°" + cmp);
                 // Dates[i - 1] is the date of the last record in this chunk.
-                InfosCapteur.DownloadDate = InfosCapteur.ParaName[Program.SensorIndex, y] + " : " + Dates[i - 1].ToString();
+                InfosCapteur.DownloadDate = InfosCapteur.ParaName[Program.SensorIndex, cmp] + " : " + Dates[i - 1].ToString();
                 sw.WriteLine(Dates[i - 1] + " per " + InfosCapteur.ModeC[Program.SensorIndex]);
                 for (int j = 0; j < i; j++)
                 {
@@ -1224,8 +1224,9 @@ namespace Cairsoft
                 }
                 sw.WriteLine(ss);
             }
-            // ParaCount grows with the channel index, and ListNomUART is rebuilt for columns 0..y.
-            InfosCapteur.ParaCount[Program.SensorIndex] = y + 1;
+            // ParaCount grows with the channel index, and ListNomUART is rebuilt for columns
+            // 0..cmp.
+            InfosCapteur.ParaCount[Program.SensorIndex] = cmp + 1;
 
             i = 0;
             while (i < InfosCapteur.ParaCount[Program.SensorIndex])
@@ -1234,9 +1235,9 @@ namespace Cairsoft
                 i = i + 1;
             }
 
-            // The export runs only on the last channel (y = 4) and on the same end condition as
+            // The export runs only on the last channel (cmp = 4) and on the same end condition as
             // DecodeTrame, so it happens once after all five channels.
-            if (y == 4 && (bytevalue[22] == 255 && bytevalue[23] == 255 || NbRecords >= 2880))
+            if (cmp == 4 && (bytevalue[22] == 255 && bytevalue[23] == 255 || NbRecords >= 2880))
             {
                 using (StreamWriter sw = new StreamWriter(Program.DataPath + "RawDDP_" + InfosCapteur.RefDevice[Program.SensorIndex] + "(" + NowTime.ToString("yyyyMMdd_HHmmss") + ").csv", true))
                 {

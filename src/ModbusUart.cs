@@ -90,16 +90,16 @@ namespace Cairsoft
         /// 0; when its CRC checks, what it carries is stored for the request that
         /// GartenexUart.sendconfig names, where the GARTENEX replies put it, and sRef is "Done".
         /// </summary>
-        public static void DecodeTrame(byte[] y)
+        public static void DecodeTrame(byte[] trame)
         {
-            if (y.Length < 3 || y.Length < 5 + y[2])
+            if (trame.Length < 3 || trame.Length < 5 + trame[2])
                 return;
             GartenexUart.NmbRX = 0;
-            if (y[0] != Esclave || y[1] != LectureRegistres || CalculCrc(y, 0, y.Length) != 0)
+            if (trame[0] != Esclave || trame[1] != LectureRegistres || CalculCrc(trame, 0, trame.Length) != 0)
                 return;
-            BaseHIDCOM.WriteToFileDDP("Read", y);
+            BaseHIDCOM.WriteToFileDDP("Read", trame);
             int index = Program.SensorIndex;
-            byte[] donnees = CopyRange(y, 3, y[2]);
+            byte[] donnees = CopyRange(trame, 3, trame[2]);
             switch (GartenexUart.sendconfig)
             {
                 case 0:
